@@ -33,6 +33,32 @@ internal partial class Module1
         return abc();
     }
 
+    static unsafe AFX_MSGMAP* messageMap;
+
+    // CSystemTray's message map, built once: "TaskbarCreated" and WM_SETTINGCHANGE, then the end.
+    internal static unsafe AFX_MSGMAP* abc()
+    {
+        if((messageMap == null))
+        {
+            AFX_MSGMAP_ENTRY* entries = (AFX_MSGMAP_ENTRY*)malloc((uint)(3 * sizeof(AFX_MSGMAP_ENTRY)));
+            fixed(char* name = "TaskbarCreated")
+                entries[0].nMessage = RegisterWindowMessageW(name);
+            entries[0].pfn = (delegate*<CSystemTray*, uint, int, int>)&HandleTrayVisibility;
+            entries[1].nMessage = 0x1A;
+            entries[1].pfn = (delegate*<CSystemTray*, uint, int, int>)&HandleSettingChange;
+            entries[2].nMessage = 0;
+            messageMap = (AFX_MSGMAP*)malloc((uint)sizeof(AFX_MSGMAP));
+            messageMap->lpEntries = entries;
+        }
+        return messageMap;
+    }
+
+    static unsafe int HandleSettingChange(CSystemTray* tray, uint wParam, int lParam)
+    {
+        HandleTrayCommand(tray, wParam, (char*)lParam);
+        return 0;
+    }
+
     internal static unsafe int HandleTrayVisibility(CSystemTray* tray, uint wParam, int lParam)
     {
         *(int*)((long)tray + 1052L) = 1;

@@ -1,0 +1,25 @@
+// Stand-in for ATL and comutil: the reference counts of _bstr_t's data and of SharedHandle's shared block.
+using System.Threading;
+using ATL;
+
+internal partial class Module1
+{
+    // _bstr_t's Data_t keeps its count at offset 8; the heap never reuses a block, so nothing is freed.
+    internal static unsafe void wh(uint data) => Interlocked.Decrement(ref *(int*)(data + 8));
+
+    internal static unsafe void acy(SharedHandle* target, SharedHandle* source)
+    {
+        int block = *(int*)source;
+        *(int*)target = block;
+        if(block != 0)
+            Interlocked.Increment(ref *(int*)block);
+    }
+
+    internal static unsafe void ago(SharedHandle* handle)
+    {
+        int block = *(int*)handle;
+        *(int*)handle = 0;
+        if(block != 0)
+            Interlocked.Decrement(ref *(int*)block);
+    }
+}

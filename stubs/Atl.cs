@@ -12,7 +12,7 @@ internal partial class Module1
         int block = *(int*)source;
         *(int*)target = block;
         if(block != 0)
-            Interlocked.Increment(ref *(int*)block);
+            InterlockedIncrement(block);
     }
 
     internal static unsafe void ago(SharedHandle* handle)

@@ -80,13 +80,11 @@ internal partial class Module1
         CallBaseWindowMessage((CWnd*)tray, uFlags, lpszSection);
         if(uFlags == 47)
         {
-            int failed, hidden;
-            int enabled = *(int*)((long)tray + 1044L);
-            hidden = enabled == 0 ? 1 : 0;
-            *(int*)((long)tray + 1052L) = hidden;
-            // Because hidden is 1 exactly when enabled is 0, this block runs only when the field
-            // at offset 1044 is zero.
-            if((hidden != 0) && (enabled == 0))
+            int failed, pending;
+            int hidden = *(int*)((long)tray + 1044L);
+            pending = *(int*)((long)tray + 1052L);
+            // The icon is re-added only while it is pending (1052) and not hidden (1044).
+            if((pending != 0) && (hidden == 0))
             {
                 *(int*)((long)tray + 96L)/*m_nid.uFlags*/ = *(int*)((long)tray + 1120L);
                 failed = Shell_NotifyIconW(0U, (_NOTIFYICONDATAW*)((long)tray + 84L)/*m_nid*/) == 0 ? 1 : 0;

@@ -53,16 +53,19 @@ public unsafe class Tests
     }
 
     [Fact]
-    public void WorkAreaChangeAddsTheIconOnlyWhenNotFailed()
+    public void WorkAreaChangeAddsOnlyAPendingShownIcon()
     {
         CSystemTray tray = NewTray(3);
         byte* fields = (byte*)&tray;
+        *(int*)(fields + 1052) = 1;
+        Module1.WindowProc(&tray, 0x1A, 47, 0);
+        Assert.Equal((0, 0), (*(int*)(fields + 1044), *(int*)(fields + 1052)));
         Module1.WindowProc(&tray, 0x1A, 47, 0);
         Assert.Equal((0, 0), (*(int*)(fields + 1044), *(int*)(fields + 1052)));
         *(int*)(fields + 1044) = 1;
         *(int*)(fields + 1052) = 1;
         Module1.WindowProc(&tray, 0x1A, 47, 0);
-        Assert.Equal((1, 0), (*(int*)(fields + 1044), *(int*)(fields + 1052)));
+        Assert.Equal((1, 1), (*(int*)(fields + 1044), *(int*)(fields + 1052)));
     }
 
     [Fact]

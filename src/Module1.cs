@@ -30,13 +30,13 @@ internal partial class Module1
 
     internal static unsafe AFX_MSGMAP* GetMessageMap(CSystemTray* tray)
     {
-        return abc();
+        return GetThisMessageMap();
     }
 
     static unsafe AFX_MSGMAP* messageMap;
 
     // CSystemTray's message map, built once: "TaskbarCreated" and WM_SETTINGCHANGE, then the end.
-    internal static unsafe AFX_MSGMAP* abc()
+    internal static unsafe AFX_MSGMAP* GetThisMessageMap()
     {
         if((messageMap == null))
         {
@@ -98,7 +98,7 @@ internal partial class Module1
     internal static unsafe void SerializeHandleArray(HandleArray* handles, CArchive* ar)
     {
         // Bit 0 set in the mode at offset 24 means loading (CArchive::load). When storing, the
-        // count is written. When loading, the count is read and passed to abo first.
+        // count is written. When loading, the count is read and passed to SetSize first.
         if(((*(int*)((long)ar + 24L) & 1) == 0))
         {
             WriteCount(ar, (uint)*(int*)((long)handles + 8L));
@@ -106,9 +106,9 @@ internal partial class Module1
         else
         {
             uint count = ReadCount(ar);
-            abo(handles, (int)count, -1);
+            SetSize(handles, (int)count, -1);
         }
-        // The pointer and count are read after abo runs, so they reflect its result.
+        // The pointer and count are read after SetSize runs, so they reflect its result.
         SerializeHandleElements(ar, (HICON__**)*(int*)((long)handles + 4L), *(int*)((long)handles + 8L));
         return;
     }

@@ -25,7 +25,7 @@ unsafe struct _bstr_t
     }
 
     /// <summary>
-    /// After wh is called, the pointer is zeroed, so a second release does nothing.
+    /// After ReleaseBstrData is called, the pointer is zeroed, so a second release does nothing.
     /// </summary>
     [SpecialName]
     public static void ReleaseReference(_bstr_t* target)
@@ -33,7 +33,7 @@ unsafe struct _bstr_t
         uint data = (uint)(*(int*)((long)target));
         if((data != (uint)0L))
         {
-            Module1.wh(data);
+            Module1.ReleaseBstrData(data);
             *(int*)((long)target) = (int)0;
         }
     }

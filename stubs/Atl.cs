@@ -5,9 +5,9 @@ using ATL;
 internal partial class Module1
 {
     // _bstr_t's Data_t keeps its count at offset 8; the heap never reuses a block, so nothing is freed.
-    internal static unsafe void wh(uint data) => Interlocked.Decrement(ref *(int*)(data + 8));
+    internal static unsafe void ReleaseBstrData(uint data) => Interlocked.Decrement(ref *(int*)(data + 8));
 
-    internal static unsafe void acy(SharedHandle* target, SharedHandle* source)
+    internal static unsafe void CopySharedHandle(SharedHandle* target, SharedHandle* source)
     {
         int block = *(int*)source;
         *(int*)target = block;
@@ -15,7 +15,7 @@ internal partial class Module1
             InterlockedIncrement(block);
     }
 
-    internal static unsafe void ago(SharedHandle* handle)
+    internal static unsafe void ReleaseSharedHandle(SharedHandle* handle)
     {
         int block = *(int*)handle;
         *(int*)handle = 0;

@@ -69,7 +69,7 @@ internal partial class Module1
     }
 
     // CArray::SetSize.
-    internal static unsafe void abo(HandleArray* array, int nNewSize, int nGrowBy)
+    internal static unsafe void SetSize(HandleArray* array, int nNewSize, int nGrowBy)
     {
         if(nGrowBy != -1)
             array->m_nGrowBy = nGrowBy;

@@ -72,7 +72,7 @@ public unsafe class Tests
     public void HandlesSaveAndLoadBack()
     {
         HandleArray saved = default, loaded = default;
-        Module1.abo(&saved, 3, -1);
+        Module1.SetSize(&saved, 3, -1);
         ((int*)saved.m_pData)[0] = 11;
         ((int*)saved.m_pData)[2] = 33;
         byte* buffer = stackalloc byte[16];

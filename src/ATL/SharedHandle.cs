@@ -16,10 +16,10 @@ using ATL;
 unsafe struct SharedHandle
 {
     [SpecialName]
-    public static void CopyFrom(SharedHandle* target, SharedHandle* source) => Module1.acy(target, source);
+    public static void CopyFrom(SharedHandle* target, SharedHandle* source) => Module1.CopySharedHandle(target, source);
 
     [SpecialName]
-    public static void ReleaseHandle(SharedHandle* handle) => Module1.ago(handle);
+    public static void ReleaseHandle(SharedHandle* handle) => Module1.ReleaseSharedHandle(handle);
 }
 
 }

@@ -43,7 +43,7 @@ internal partial class Module1
             AFX_MSGMAP_ENTRY* entries = (AFX_MSGMAP_ENTRY*)malloc((uint)(3 * sizeof(AFX_MSGMAP_ENTRY)));
             fixed(char* name = "TaskbarCreated")
                 entries[0].nMessage = RegisterWindowMessageW(name);
-            entries[0].pfn = (delegate*<CSystemTray*, uint, int, int>)&HandleTrayVisibility;
+            entries[0].pfn = (delegate*<CSystemTray*, uint, int, int>)&OnTaskbarCreated;
             entries[1].nMessage = 0x1A;
             entries[1].pfn = (delegate*<CSystemTray*, uint, int, int>)&HandleSettingChange;
             entries[2].nMessage = 0;
@@ -55,11 +55,11 @@ internal partial class Module1
 
     static unsafe int HandleSettingChange(CSystemTray* tray, uint wParam, int lParam)
     {
-        HandleTrayCommand(tray, wParam, (char*)lParam);
+        OnSettingChange(tray, wParam, (char*)lParam);
         return 0;
     }
 
-    internal static unsafe int HandleTrayVisibility(CSystemTray* tray, uint wParam, int lParam)
+    internal static unsafe int OnTaskbarCreated(CSystemTray* tray, uint wParam, int lParam)
     {
         *(int*)((long)tray + 1052L) = 1;
         // ShowBalloonTip leaves uFlags set to NIF_INFO (16), so the flags saved at offset 1120 are
@@ -75,7 +75,7 @@ internal partial class Module1
         return 0;
     }
 
-    internal static unsafe void HandleTrayCommand(CSystemTray* tray, uint uFlags, char* lpszSection)
+    internal static unsafe void OnSettingChange(CSystemTray* tray, uint uFlags, char* lpszSection)
     {
         CallBaseWindowMessage((CWnd*)tray, uFlags, lpszSection);
         if(uFlags == 47)

@@ -15,9 +15,9 @@ internal partial class Module1
         if((*(int*)((long)tray + 1056L) == 0))
             return 0;
         *(int*)((long)tray + 96L)/*m_nid.uFlags*/ = 16;
-        wcsncpy((char*)((long)tray + 372L)/*m_nid.szInfo*/, szText, (uint)256L);
+        wcsncpy((char*)((long)tray + 372L)/*m_nid.szInfo*/, szText, 256);
         if(szTitle != null)
-            wcsncpy((char*)((long)tray + 888L)/*m_nid.szInfoTitle*/, szTitle, (uint)64L);
+            wcsncpy((char*)((long)tray + 888L)/*m_nid.szInfoTitle*/, szTitle, 64);
         else
             *(short*)((long)tray + 888L)/*m_nid.szInfoTitle*/ = 0;
         *(int*)((long)tray + 1016L)/*m_nid.dwInfoFlags*/ = (int)dwIcon;
@@ -80,9 +80,9 @@ internal partial class Module1
         CallBaseWindowMessage((CWnd*)tray, uFlags, lpszSection);
         if(uFlags == 47)
         {
-            int failed, pending;
+            int failed;
             int hidden = *(int*)((long)tray + 1044L);
-            pending = *(int*)((long)tray + 1052L);
+            int pending = *(int*)((long)tray + 1052L);
             // The icon is re-added only while it is pending (1052) and not hidden (1044).
             if((pending != 0) && (hidden == 0))
             {
@@ -124,46 +124,46 @@ internal partial class Module1
         {
             writeRemaining = (uint)nCount;
             cursor = pElements;
-            if((uint)nCount > (uint)0L)
+            if((uint)nCount > 0)
             {
                 do
                 {
                     // Chunks are capped at 536870911 handles. At 4 bytes each that is 2147483644
                     // bytes, so the byte count stays within a signed 32-bit range.
-                    if(writeRemaining < (uint)536870911L)
+                    if(writeRemaining < 536870911)
                         writeChunk = writeRemaining;
                     else
-                        writeChunk = (uint)536870911L;
-                    WriteArchiveBytes(ar, (void*)cursor, writeChunk * (uint)4L);
+                        writeChunk = 536870911;
+                    WriteArchiveBytes(ar, cursor, writeChunk * 4);
                     writeRemaining = writeRemaining - writeChunk;
-                    cursor = (HICON__**)((byte*)cursor + writeChunk * (uint)4L);
+                    cursor = (HICON__**)((byte*)cursor + writeChunk * 4);
                 }
-                while(writeRemaining > (uint)0L);
+                while(writeRemaining > 0);
             }
         }
         else
         {
             readRemaining = (uint)nCount;
             cursor = pElements;
-            if((uint)nCount > (uint)0L)
+            if((uint)nCount > 0)
             {
                 do
                 {
-                    if(readRemaining < (uint)536870911L)
+                    if(readRemaining < 536870911)
                         readChunk = readRemaining;
                     else
-                        readChunk = (uint)536870911L;
-                    uint byteCount = readChunk * (uint)4L;
+                        readChunk = 536870911;
+                    uint byteCount = readChunk * 4;
                     // A short read throws CArchiveException code 3 (endOfFile).
-                    if((ReadArchiveBytes(ar, (void*)cursor, byteCount) != byteCount))
+                    if((ReadArchiveBytes(ar, cursor, byteCount) != byteCount))
                     {
                         AfxThrowArchiveException(3, null);
                         break;
                     }
                     readRemaining = readRemaining - readChunk;
-                    cursor = (HICON__**)((byte*)cursor + readChunk * (uint)4L);
+                    cursor = (HICON__**)((byte*)cursor + readChunk * 4);
                 }
-                while(readRemaining > (uint)0L);
+                while(readRemaining > 0);
             }
         }
         return;

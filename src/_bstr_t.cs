@@ -18,8 +18,8 @@ unsafe struct _bstr_t
     [SpecialName]
     public static void AddReference(_bstr_t* target, _bstr_t* source)
     {
-        int data = (int)(*(int*)((long)source));
-        *(int*)((long)target) = (int)data;
+        int data = *(int*)source;
+        *(int*)target = data;
         if((data != 0))
             Module1.InterlockedIncrement(data + 8);
     }
@@ -30,11 +30,11 @@ unsafe struct _bstr_t
     [SpecialName]
     public static void ReleaseReference(_bstr_t* target)
     {
-        uint data = (uint)(*(int*)((long)target));
-        if((data != (uint)0L))
+        uint data = *(uint*)target;
+        if((data != 0))
         {
             Module1.ReleaseBstrData(data);
-            *(int*)((long)target) = (int)0;
+            *(int*)target = 0;
         }
     }
 }
